@@ -489,7 +489,7 @@ namespace MilestoneNetAx
 
                                     var cam = new MilestoneCamera();
                                     var szName = cameraItem.Name;
-                                    if (szName.IndexOf('\'') > 0)
+                                    if (szName.IndexOf('\'') >= 0)
                                     {
                                         // remove the apostrophe to avoid breaking javascript
                                         szName = cameraItem.Name.Replace("'","");
@@ -633,7 +633,7 @@ namespace MilestoneNetAx
             {
                 MilestoneCamera cur_camera = new MilestoneCamera();
                 var szName = cameraItem.Name;
-                if (szName.IndexOf('\'') > 0)
+                if (szName.IndexOf('\'') >= 0)
                 {
                     // remove the apostrophe to avoid breaking javascript
                     szName = cameraItem.Name.Replace("'", "");
@@ -675,7 +675,7 @@ namespace MilestoneNetAx
                     {
                         MilestoneCamera cur_camera = new MilestoneCamera();
                         var szName = camitem.Name;
-                        if (szName.IndexOf('\'') > 0)
+                        if (szName.IndexOf('\'') >= 0)
                         {
                             // remove the apostrophe to avoid breaking javascript
                             szName = camitem.Name.Replace("'", "");
@@ -701,28 +701,6 @@ namespace MilestoneNetAx
                         }
                     }
                 }
-            }
-            else if (cameraItem.FQID.Kind == Kind.Camera) // search for a camera if the camera group doesn't have a child cam
-            {
-                var szID = cameraItem.FQID.ObjectId.ToString();
-                MilestoneCamera cur_camera = new MilestoneCamera();
-                var szName = cameraItem.Name;
-                if (szName.IndexOf('\'') > 0)
-                {
-                    // remove the apostrophe to avoid breaking javascript
-                    szName = cameraItem.Name.Replace("'", "");
-                }
-                cur_camera.ID = szID;
-                CameraList[cur_camera.ID] = true;
-                cur_camera.Name = szName;
-                cur_camera.IsPTZ = (cameraItem.FQID.FolderType != FolderType.No || (cameraItem.Properties.ContainsKey("PTZ") && string.Compare(cameraItem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0) ? true : false);
-                cur_camera.Item = cameraItem;
-                cur_camera.ObjectID = BitConverter.ToInt32(cameraItem.FQID.ObjectId.ToByteArray(), 0);
-                // Here the parent comes from the item's own ParentId.
-                cur_camera.ParentID = BitConverter.ToInt32(cameraItem.FQID.ParentId.ToByteArray(), 0);
-                cur_camera.Type = 2; // cameras
-                Silog.LogMessage($"MilestoneAxCtrl: ScanForCamerasEx: Server={svrItem.Name}, Adding Camera: ID={{{cur_camera.ID}}} - Name='{cur_camera.Name}': {cur_camera.IsPTZ}; Children?={cameraItem.HasChildren}; FT={cameraItem.FQID.FolderType}; T={Kind.DefaultTypeToNameTable[cameraItem.FQID.Kind]}");
-                Cameras.Add(cur_camera);
             }
         }
 
