@@ -32,6 +32,7 @@ namespace MilestoneNetAx.Tests
             Assert.False(Ctrl.ConnectToServer("localhost", "admin", "", 2, false));
             Assert.Throws<ArgumentException>(() => Ctrl.ConnectToServer("localhost/http://x", "admin", "admin123", 2, false));
             Assert.True(Connect());
+            // Every call counts a connection, a failed one too; Dispose takes back one.
             for (int i = 0; i < 4; i++) Ctrl.Disconnect();
         }
 
