@@ -111,6 +111,10 @@ namespace MilestoneNetAx
         /// Shared by all instances, and changes go through LockRef.
         /// </summary>
         public static int SdkRefCount { get; private set; } = 0;
+        /// <summary>
+        /// This instance's part of SdkRefCount, so that Disconnect gives back no more than it took.
+        /// </summary>
+        private int _instanceRefCount = 0;
         public static bool MilestoneEx { get; set; } = false;
 
         private MilestoneCameraColl Cameras { get; set; }
@@ -371,6 +375,7 @@ namespace MilestoneNetAx
             lock (LockRef)
             {
                 SdkRefCount++;
+                _instanceRefCount++;
             }
             // MilestoneEx is static, so the last call decides for every instance whether later
             // rescans use ScanForCamerasEx.
@@ -397,7 +402,7 @@ namespace MilestoneNetAx
 
             this._authType = nAuthType;
             // Only the lengths are logged here, not the password text.
-            Silog.LogMessage($"MilestoneAxCtrl: ConnectToServer: Check {this._hostAddr}...ulen={userName.Length}; plen={password.Length}; AT={AuthType}");
+            Silog.LogMessage($"MilestoneAxCtrl: ConnectToServer: Check {this._hostAddr}...ulen={userName?.Length ?? 0}; plen={password?.Length ?? 0}; AT={AuthType}");
 
             bool bStat = ValidateLoginCallback(this._hostAddr, "", userName, password, AuthType);
 
@@ -711,8 +716,8 @@ namespace MilestoneNetAx
 
         /// <summary>
         /// Releases the viewer, the playback controller and the camera and preset lists, and lowers
-        /// SdkRefCount by one. It runs both from the host and from HandleTimeChanged at the end of
-        /// playback.
+        /// SdkRefCount by one while this instance holds a connection. It runs both from the host and
+        /// from HandleTimeChanged at the end of playback.
         /// </summary>
         public void Disconnect()
         {
@@ -760,17 +765,23 @@ namespace MilestoneNetAx
             Cameras.Clear();
             Presets?.Clear();
 
+            // Playback's end disconnects before the host does, and only the first of the two gives
+            // the connection back.
             lock (LockRef)
             {
-                SdkRefCount--;
+                if (_instanceRefCount > 0)
+                {
+                    _instanceRefCount--;
+                    SdkRefCount--;
+                }
             }
             Silog.LogMessage($"MilestoneAxCtrl: Disconnect: ref={SdkRefCount}");
             _cnt = 0;
         }
 
         /// <summary>
-        /// Servers are removed only when no instance still holds a connection. A count below zero,
-        /// left by more Disconnect calls than connects, is set back to zero.
+        /// Servers are removed only when no instance still holds a connection. A count below zero is
+        /// set back to zero.
         /// </summary>
         public void Shutdown()
         {
@@ -913,6 +924,8 @@ namespace MilestoneNetAx
             // cleared.
             if (_imageViewer != null)
             {
+                if (EnvironmentManager.Instance.Mode == Mode.ClientPlayback)
+                    EnvironmentManager.Instance.UnRegisterReceiver(_themeChgReceiver);
                 _imageViewer.Disconnect();
                 _imageViewer.Close();
                 _imageViewer.Dispose();
@@ -998,7 +1011,7 @@ namespace MilestoneNetAx
             }
 
             MilestoneCamera cam = FindCamera(camId);
-            if (cam == null)
+            if (cam == null || cam.Item == null)
             {
                 Silog.LogError($"MilestoneAxCtrl: ViewArchiveVideo: Camera ({camId}) cannot be found out of {Cameras.Count}!");
                 return false;
@@ -1007,6 +1020,8 @@ namespace MilestoneNetAx
             Silog.LogMessage("MilestoneAxCtrl: ViewArchiveVideo: '" + cam.Item.FQID.ObjectIdString + "'; " + cam.Name + "; " + cam.ToString());
             if (_imageViewer != null)
             {
+                if (EnvironmentManager.Instance.Mode == Mode.ClientPlayback)
+                    EnvironmentManager.Instance.UnRegisterReceiver(_themeChgReceiver);
                 _imageViewer.Disconnect();
                 _imageViewer.Close();
                 _imageViewer.Dispose();
@@ -1063,8 +1078,8 @@ namespace MilestoneNetAx
                         Speed = 1,
                     }), _playbackFqid);
 
-                // The handle is kept so that Disconnect can unregister it in playback mode. Each
-                // archive view registers a new receiver.
+                // The handle is kept so that Disconnect, or the next view, can unregister it in
+                // playback mode. Each archive view registers a new receiver.
                 _themeChgReceiver =
                     EnvironmentManager.Instance.RegisterReceiver(
                         OnPlaybackTimeChanged,
@@ -1091,7 +1106,7 @@ namespace MilestoneNetAx
                 Silog.LogException("MilestoneAxCtrl: ViewArchiveVideo: " + ex.Message, ex);
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -1414,10 +1429,10 @@ namespace MilestoneNetAx
                 return null;
             }
 
-            // Presets is cleared only by Disconnect, so each call adds this camera's presets to
-            // those already held.
+            // Each call replaces the presets held with this camera's.
             if (Presets == null)
                 Presets = new MilestonePresets();
+            Presets.Clear();
 
             var ptzPresetItems = cam.GetChildren();
             foreach (var ptz in ptzPresetItems)

@@ -32,8 +32,11 @@ namespace MilestoneNetAx.Tests
             Assert.False(Ctrl.ConnectToServer("localhost", "admin", "", 2, false));
             Assert.Throws<ArgumentException>(() => Ctrl.ConnectToServer("localhost/http://x", "admin", "admin123", 2, false));
             Assert.True(Connect());
+            // Any other type logs in as the current user, with no user name or password; the site
+            // knows root.
+            Assert.Equal(Environment.UserName == "root", Ctrl.ConnectToServer("localhost", null, null, 1, false));
             // Every call counts a connection, a failed one too; Dispose takes back one.
-            for (int i = 0; i < 4; i++) Ctrl.Disconnect();
+            for (int i = 0; i < 5; i++) Ctrl.Disconnect();
         }
 
         [Fact]

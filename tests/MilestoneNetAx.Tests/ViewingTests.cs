@@ -127,6 +127,7 @@ namespace MilestoneNetAx.Tests
             Record("SmartClient.PlaybackCommand");
             bool ended = false;
             Ctrl.OnVideoDisconn += () => ended = true;
+            int references = MilestoneAxCtrl.SdkRefCount;
             Assert.True(Connect());
 
             Assert.True(Ctrl.ViewArchiveVideo(GatePtz, DateTime.Now.AddSeconds(-30), DateTime.Now.AddSeconds(-29)));
@@ -135,6 +136,10 @@ namespace MilestoneNetAx.Tests
             Assert.Equal("PlayStop", Commands().Last());
             Assert.Null(Viewer);
             Assert.Equal("(n/a)", Ctrl.GetCameraId());
+
+            // The host disconnects as usual; the connection is given back once.
+            Ctrl.Disconnect();
+            Assert.Equal(references, MilestoneAxCtrl.SdkRefCount);
         }
     }
 }
