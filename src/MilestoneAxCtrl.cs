@@ -81,7 +81,7 @@ namespace MilestoneNetAx
         /// <summary>
         /// Counts logged mouse moves for the current connection.
         /// </summary>
-        private int _cnt = 0;
+        private int _mouseMoveLogCount = 0;
 
         // Camera / Views
         private MilestoneCamera _camera = null;
@@ -89,7 +89,7 @@ namespace MilestoneNetAx
         /// <summary>
         /// Handle of the playback time receiver, kept so Disconnect can unregister it.
         /// </summary>
-        private object _themeChgReceiver;
+        private object _playbackTimeReceiver;
         private ImageViewerControl _imageViewer;
         private DateTime? _startDateTime = null;
         private DateTime? _endDateTime = null;
@@ -329,9 +329,9 @@ namespace MilestoneNetAx
         {
             // Only the first five mouse moves per connection are logged, and Disconnect resets the
             // count.
-            if (_cnt < 5)
+            if (_mouseMoveLogCount < 5)
             {
-                _cnt++;
+                _mouseMoveLogCount++;
                 Silog.LogMessage("MilestoneAxCtrl: OnViewMouseMoveEvent: ({0}, {1}), mouse handler={2}; this={3}", e.Location.X, e.Location.Y, OnMouseMove == null ? "null" : "not null", RuntimeHelpers.GetHashCode(this).ToString("X"));
             }
 
@@ -423,7 +423,7 @@ namespace MilestoneNetAx
 
             // The duplicate set is new for each call, and callers rescan only when Cameras is
             // empty.
-            var ddupDic = new SortedDictionary<string, bool>();
+            var cameraIds = new SortedDictionary<string, bool>();
 
             svrAddress = ValidateSvrAddr(svrAddress);
             Silog.LogMessage("MilestoneAxCtrl: ScanForCameras: servers: " + svrAddress);
@@ -486,7 +486,7 @@ namespace MilestoneNetAx
                                     }
 
                                     string str = cameraItem.FQID.ObjectId.ToString();
-                                    if (ddupDic.ContainsKey(str))
+                                    if (cameraIds.ContainsKey(str))
                                     {
                                         Silog.LogMessage($"MilestoneAxCtrl: ScanForCameras: Server={svrItem.Name}; Skipping due to duplicate camera string ({str}): {Kind.DefaultTypeToNameTable[svrItem.FQID.Kind]}");
                                         continue;
@@ -500,7 +500,7 @@ namespace MilestoneNetAx
                                         szName = cameraItem.Name.Replace("'","");
                                     }
                                     cam.ID = str;
-                                    ddupDic[cam.ID] = true;
+                                    cameraIds[cam.ID] = true;
                                     cam.Name = szName;
                                     // A camera counts as PTZ if its FQID folder type is not No, or
                                     // if its "PTZ" property is "Yes" in any letter case.
@@ -537,7 +537,7 @@ namespace MilestoneNetAx
             Silog.LogMessage($"MilestoneAxCtrl: ScanForCamerasEx: : password={string.IsNullOrEmpty(password)}");
             Silog.LogMessage($"MilestoneAxCtrl: ScanForCamerasEx: : port={port}");
 
-            var ddupDic = new SortedDictionary<string, bool>();
+            var cameraIds = new SortedDictionary<string, bool>();
 
             svrAddress = ValidateSvrAddr(svrAddress);
             Silog.LogMessage("MilestoneAxCtrl: ScanForCamerasEx: servers: " + svrAddress);
@@ -603,7 +603,7 @@ namespace MilestoneNetAx
                                 {
                                     // Each child goes through MilestoneGroupSearch with this
                                     // group's ObjectID as its parent.
-                                    MilestoneGroupSearch(cameraItem, svrItem, cam.ObjectID, ddupDic);
+                                    MilestoneGroupSearch(cameraItem, svrItem, cam.ObjectID, cameraIds);
                                 }
                             }
                         }
@@ -625,10 +625,10 @@ namespace MilestoneNetAx
         /// <summary>
         /// Adds cameraItem if it is a camera, or as a group if it is a user-defined folder, then
         /// goes through its children. Camera children are added under it, and other children are
-        /// searched in turn only inside user-defined folders. CameraList records IDs but is not
+        /// searched in turn only inside user-defined folders. cameraIds records IDs but is not
         /// checked here.
         /// </summary>
-        public void MilestoneGroupSearch(Item cameraItem, Item svrItem, Int64 ObjectID, SortedDictionary<string, bool> CameraList)
+        public void MilestoneGroupSearch(Item cameraItem, Item svrItem, Int64 parentObjectID, SortedDictionary<string, bool> cameraIds)
         {
             var str = cameraItem.FQID.ObjectId.ToString();
             MilestoneCamera cam = new MilestoneCamera();
@@ -644,11 +644,11 @@ namespace MilestoneNetAx
                     szName = cameraItem.Name.Replace("'", "");
                 }
                 cur_camera.ID = str;
-                CameraList[cur_camera.ID] = true;
+                cameraIds[cur_camera.ID] = true;
                 cur_camera.Name = szName;
                 // Same four-byte Int32 as in ScanForCamerasEx.
                 cur_camera.ObjectID = BitConverter.ToInt32(cameraItem.FQID.ObjectId.ToByteArray(), 0);
-                cur_camera.ParentID = ObjectID;
+                cur_camera.ParentID = parentObjectID;
                 cur_camera.IsPTZ = (cameraItem.FQID.FolderType != FolderType.No || (cameraItem.Properties.ContainsKey("PTZ") && string.Compare(cameraItem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0) ? true : false);
                 cur_camera.Item = cameraItem;
                 cur_camera.Type = 2; // cameras
@@ -662,7 +662,7 @@ namespace MilestoneNetAx
                     Item pitem = cameraItem.GetParent();
 
                     cam.ObjectID = BitConverter.ToInt32(cameraItem.FQID.ObjectId.ToByteArray(), 0);
-                    cam.ParentID = ObjectID;
+                    cam.ParentID = parentObjectID;
                     cam.Name = cameraItem.Name;
                     cam.ID = str;
                     cam.Type = 1; //additions
@@ -686,7 +686,7 @@ namespace MilestoneNetAx
                             szName = camitem.Name.Replace("'", "");
                         }
                         cur_camera.ID = camitem.FQID.ObjectId.ToString();
-                        CameraList[cur_camera.ID] = true;
+                        cameraIds[cur_camera.ID] = true;
                         cur_camera.Name = szName;
                         cur_camera.ObjectID = BitConverter.ToInt32(camitem.FQID.ObjectId.ToByteArray(), 0);
                         // Children take this item's ObjectID as their parent.
@@ -702,7 +702,7 @@ namespace MilestoneNetAx
                         {
                             // Recursion goes only through user-defined folders, so its depth
                             // follows their nesting.
-                            MilestoneGroupSearch(camitem, svrItem, cam.ObjectID, CameraList);
+                            MilestoneGroupSearch(camitem, svrItem, cam.ObjectID, cameraIds);
                         }
                     }
                 }
@@ -737,7 +737,7 @@ namespace MilestoneNetAx
                 else if (VideoOS.Platform.EnvironmentManager.Instance.Mode == VideoOS.Platform.Mode.ClientPlayback)
                 {
                     Silog.LogMessage($"MilestoneAxCtrl: Unregister events for Playback...");
-                    VideoOS.Platform.EnvironmentManager.Instance.UnRegisterReceiver(_themeChgReceiver);
+                    VideoOS.Platform.EnvironmentManager.Instance.UnRegisterReceiver(_playbackTimeReceiver);
                 }
 
                 // The viewer leaves the panel before it is disconnected and disposed.
@@ -776,7 +776,7 @@ namespace MilestoneNetAx
                 }
             }
             Silog.LogMessage($"MilestoneAxCtrl: Disconnect: ref={SdkRefCount}");
-            _cnt = 0;
+            _mouseMoveLogCount = 0;
         }
 
         /// <summary>
@@ -925,7 +925,7 @@ namespace MilestoneNetAx
             if (_imageViewer != null)
             {
                 if (EnvironmentManager.Instance.Mode == Mode.ClientPlayback)
-                    EnvironmentManager.Instance.UnRegisterReceiver(_themeChgReceiver);
+                    EnvironmentManager.Instance.UnRegisterReceiver(_playbackTimeReceiver);
                 _imageViewer.Disconnect();
                 _imageViewer.Close();
                 _imageViewer.Dispose();
@@ -1021,7 +1021,7 @@ namespace MilestoneNetAx
             if (_imageViewer != null)
             {
                 if (EnvironmentManager.Instance.Mode == Mode.ClientPlayback)
-                    EnvironmentManager.Instance.UnRegisterReceiver(_themeChgReceiver);
+                    EnvironmentManager.Instance.UnRegisterReceiver(_playbackTimeReceiver);
                 _imageViewer.Disconnect();
                 _imageViewer.Close();
                 _imageViewer.Dispose();
@@ -1080,7 +1080,7 @@ namespace MilestoneNetAx
 
                 // The handle is kept so that Disconnect, or the next view, can unregister it in
                 // playback mode. Each archive view registers a new receiver.
-                _themeChgReceiver =
+                _playbackTimeReceiver =
                     EnvironmentManager.Instance.RegisterReceiver(
                         OnPlaybackTimeChanged,
                         new MessageIdFilter("SmartClient.PlaybackCurrentTimeIndication"));
