@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Resources;
-using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Gurock.SmartInspect;
@@ -14,7 +12,6 @@ using VideoOS.Platform.Client;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.Login;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Globalization;
@@ -97,7 +94,7 @@ namespace MilestoneNetAx
         /// 0 after a stop and 1 when playback starts. PlayForward and PlayReverse double or halve
         /// it.
         /// </summary>
-        private double _speed = 0.0f;
+        private double _speed = 0.0;
         private PlayDirection _direction = PlayDirection.Forward;
         private bool _stopped = true;
 
@@ -290,36 +287,36 @@ namespace MilestoneNetAx
                 catch (VideoOS.Platform.SDK.Platform.ServerNotFoundMIPException ex)
                 {
                     VideoOS.Platform.SDK.Environment.RemoveAllServers();
-                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorServerNotFound - : {0}", ex.Message.ToString());
+                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorServerNotFound - : {0}", ex.Message);
                 }
                 catch (VideoOS.Platform.SDK.Platform.InvalidCredentialsMIPException ex)
                 {
                     VideoOS.Platform.SDK.Environment.RemoveAllServers();
-                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorUserNotOk - : {0}", ex.Message.ToString());
+                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorUserNotOk - : {0}", ex.Message);
                 }
                 catch (NotAuthorizedMIPException ex)
                 {
                     VideoOS.Platform.SDK.Environment.RemoveAllServers();
-                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorUserNotOk - : {0}", ex.Message.ToString());
+                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorUserNotOk - : {0}", ex.Message);
                 }
                 catch (NotDualAuthorizedMIPException ex)
                 {
                     VideoOS.Platform.SDK.Environment.RemoveAllServers();
-                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorDualLoginRequiredOk - : {0}", ex.Message.ToString());
+                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorDualLoginRequiredOk - : {0}", ex.Message);
                 }
                 catch (Exception ex)
                 {
                     VideoOS.Platform.SDK.Environment.RemoveAllServers();
-                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorUnknown - : {0}", ex.Message.ToString());
+                    Silog.LogError("MilestoneAxCtrl: Exception LoginErrorUnknown - : {0}", ex.Message);
                 }
             }
             catch (Exception ex)
             {
-                Silog.LogError("MilestoneAxCtrl: Grand exception handler - : {0}", ex.Message.ToString());
+                Silog.LogError("MilestoneAxCtrl: Grand exception handler - : {0}", ex.Message);
             }
 
             // Every failure path reaches this point and shows the message in lblStatus.
-            SDKHelper.ShowStatusMsg(lblStatus, null, $"MilestoneAxCtrl: Cannot login to server. Please verify your credentials for '" + svrAddr + "'");
+            SDKHelper.ShowStatusMsg(lblStatus, null, "MilestoneAxCtrl: Cannot login to server. Please verify your credentials for '" + svrAddr + "'");
             VideoOS.Platform.SDK.Environment.RemoveAllServers();
 
             return false;
@@ -347,7 +344,7 @@ namespace MilestoneNetAx
                 if (svrAddr.IndexOf("http://", StringComparison.Ordinal) == 0)
                     return svrAddr;
 
-                SDKHelper.ShowStatusMsg(lblStatus, null, $"MilestoneAxCtrl: Invalid servers address: '" + svrAddr + "'");
+                SDKHelper.ShowStatusMsg(lblStatus, null, "MilestoneAxCtrl: Invalid servers address: '" + svrAddr + "'");
                 throw new ArgumentException("MilestoneAxCtrl: http:// cannot be in the middle of address", "MilestoneAxCtrl");
             }
 
@@ -356,12 +353,11 @@ namespace MilestoneNetAx
                 if (svrAddr.IndexOf("https://", StringComparison.Ordinal) == 0)
                     return svrAddr;
 
-                SDKHelper.ShowStatusMsg(lblStatus, null, $"MilestoneAxCtrl: Invalid servers address: '" + svrAddr + "'");
+                SDKHelper.ShowStatusMsg(lblStatus, null, "MilestoneAxCtrl: Invalid servers address: '" + svrAddr + "'");
                 throw new ArgumentException("MilestoneAxCtrl: https:// cannot be in the middle of address", "MilestoneAxCtrl");
             }
 
-            var mHostAddr = "http://" + svrAddr;
-            return mHostAddr;
+            return "http://" + svrAddr;
         }
 
         /// <summary>
@@ -404,9 +400,7 @@ namespace MilestoneNetAx
             // Only the lengths are logged here, not the password text.
             Silog.LogMessage($"MilestoneAxCtrl: ConnectToServer: Check {this._hostAddr}...ulen={userName?.Length ?? 0}; plen={password?.Length ?? 0}; AT={AuthType}");
 
-            bool bStat = ValidateLoginCallback(this._hostAddr, "", userName, password, AuthType);
-
-            return bStat;
+            return ValidateLoginCallback(this._hostAddr, "", userName, password, AuthType);
         }
 
         /// <summary>
@@ -504,7 +498,7 @@ namespace MilestoneNetAx
                                     cam.Name = szName;
                                     // A camera counts as PTZ if its FQID folder type is not No, or
                                     // if its "PTZ" property is "Yes" in any letter case.
-                                    cam.IsPTZ = (cameraItem.FQID.FolderType != FolderType.No || (cameraItem.Properties.ContainsKey("PTZ") && string.Compare(cameraItem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0) ? true : false);
+                                    cam.IsPTZ = (cameraItem.FQID.FolderType != FolderType.No || (cameraItem.Properties.ContainsKey("PTZ") && string.Compare(cameraItem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0));
                                     cam.Item = cameraItem;
 
                                     Silog.LogMessage($"MilestoneAxCtrl: ScanForCameras: Server={svrItem.Name}, Adding Camera: ID={{{cam.ID}}} - Name='{cam.Name}': {cam.IsPTZ}; Children?={cameraItem.HasChildren}; FT={cameraItem.FQID.FolderType}; T={Kind.DefaultTypeToNameTable[cameraItem.FQID.Kind]}");
@@ -589,10 +583,10 @@ namespace MilestoneNetAx
                                 // ObjectID is the first four bytes of the ObjectId GUID read as an
                                 // Int32, so two different GUIDs can share one ObjectID. ID holds
                                 // the full GUID string.
-                                cam.ObjectID = BitConverter.ToInt32(bankCamera.FQID.ObjectId.ToByteArray(), 0); ;
+                                cam.ObjectID = BitConverter.ToInt32(bankCamera.FQID.ObjectId.ToByteArray(), 0);
                                 cam.ParentID = 9999; // special server object ID to know this is the server.
                                 cam.Name = bankCamera.Name;
-                                cam.Type = 1; // additions
+                                cam.Type = 1; // group
                                 Cameras.Add(cam);
 
                                 List<Item> cameraItems = bankCamera.GetChildren();
@@ -649,7 +643,7 @@ namespace MilestoneNetAx
                 // Same four-byte Int32 as in ScanForCamerasEx.
                 cur_camera.ObjectID = BitConverter.ToInt32(cameraItem.FQID.ObjectId.ToByteArray(), 0);
                 cur_camera.ParentID = parentObjectID;
-                cur_camera.IsPTZ = (cameraItem.FQID.FolderType != FolderType.No || (cameraItem.Properties.ContainsKey("PTZ") && string.Compare(cameraItem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0) ? true : false);
+                cur_camera.IsPTZ = (cameraItem.FQID.FolderType != FolderType.No || (cameraItem.Properties.ContainsKey("PTZ") && string.Compare(cameraItem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0));
                 cur_camera.Item = cameraItem;
                 cur_camera.Type = 2; // cameras
                 Silog.LogMessage($"MilestoneAxCtrl: ScanForCamerasEx: Server={svrItem.Name}, Adding Camera: ID={{{cur_camera.ID}}} - Name='{cur_camera.Name}': {cur_camera.IsPTZ}; Children?={cameraItem.HasChildren}; FT={cameraItem.FQID.FolderType}; T={Kind.DefaultTypeToNameTable[cameraItem.FQID.Kind]}");
@@ -659,20 +653,18 @@ namespace MilestoneNetAx
             {
                 if (cameraItem.FQID.FolderType == FolderType.UserDefined)
                 {
-                    Item pitem = cameraItem.GetParent();
-
                     cam.ObjectID = BitConverter.ToInt32(cameraItem.FQID.ObjectId.ToByteArray(), 0);
                     cam.ParentID = parentObjectID;
                     cam.Name = cameraItem.Name;
                     cam.ID = str;
-                    cam.Type = 1; //additions
+                    cam.Type = 1; // group
                     Cameras.Add(cam);
                 }
             }
 
             // Resolve any children here by parsing apart group objects
             cameras = cameraItem.GetChildren();
-            if (cameras.Count() > 0)
+            if (cameras.Count > 0)
             {
                 foreach (var camitem in cameras)
                 {
@@ -691,7 +683,7 @@ namespace MilestoneNetAx
                         cur_camera.ObjectID = BitConverter.ToInt32(camitem.FQID.ObjectId.ToByteArray(), 0);
                         // Children take this item's ObjectID as their parent.
                         cur_camera.ParentID = BitConverter.ToInt32(cameraItem.FQID.ObjectId.ToByteArray(), 0);
-                        cur_camera.IsPTZ = (camitem.FQID.FolderType != FolderType.No || (camitem.Properties.ContainsKey("PTZ") && string.Compare(camitem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0) ? true : false);
+                        cur_camera.IsPTZ = (camitem.FQID.FolderType != FolderType.No || (camitem.Properties.ContainsKey("PTZ") && string.Compare(camitem.Properties["PTZ"], "Yes", StringComparison.OrdinalIgnoreCase) == 0));
                         cur_camera.Item = camitem;
                         cur_camera.Type = 2; // cameras
                         Silog.LogMessage($"MilestoneAxCtrl: ScanForCamerasEx: Server={svrItem.Name}, Adding Camera: ID={{{cur_camera.ID}}} - Name='{cur_camera.Name}': {cur_camera.IsPTZ}; Children?={camitem.HasChildren}; FT={camitem.FQID.FolderType}; T={Kind.DefaultTypeToNameTable[camitem.FQID.Kind]}");
@@ -730,14 +722,14 @@ namespace MilestoneNetAx
                 if (EnvironmentManager.Instance.Mode == Mode.ClientLive)
                 {
                     Silog.LogMessage($"MilestoneAxCtrl: Disconnect: AllowDrop={_imageViewer.AllowDrop}");
-                    Silog.LogMessage($"MilestoneAxCtrl: Unregister MouseMove");
+                    Silog.LogMessage("MilestoneAxCtrl: Unregister MouseMove");
                     if (_bPtz)
                         _imageViewer.MouseMoveEvent -= new MouseEventHandler(OnViewMouseMoveEvent);
                 }
-                else if (VideoOS.Platform.EnvironmentManager.Instance.Mode == VideoOS.Platform.Mode.ClientPlayback)
+                else if (EnvironmentManager.Instance.Mode == Mode.ClientPlayback)
                 {
-                    Silog.LogMessage($"MilestoneAxCtrl: Unregister events for Playback...");
-                    VideoOS.Platform.EnvironmentManager.Instance.UnRegisterReceiver(_playbackTimeReceiver);
+                    Silog.LogMessage("MilestoneAxCtrl: Unregister events for Playback...");
+                    EnvironmentManager.Instance.UnRegisterReceiver(_playbackTimeReceiver);
                 }
 
                 // The viewer leaves the panel before it is disconnected and disposed.
@@ -813,7 +805,7 @@ namespace MilestoneNetAx
             var cam = Cameras.Where(c => c.ID.Equals(camID));
             if (cam == null || cam.Count() < 1)
             {
-                string szMsg = $"Camera '" + camID + "' cannot be found on the server!";
+                string szMsg = "Camera '" + camID + "' cannot be found on the server!";
                 Silog.LogError(szMsg);
                 SDKHelper.ShowStatusMsg(lblStatus, null, szMsg);
                 return null;
@@ -842,7 +834,7 @@ namespace MilestoneNetAx
             var cam = Cameras.Where(c => c.ID.Equals(camID));
             if (cam == null || cam.Count() != 1)
             {
-                string szMsg = $"MilestoneAxCtrl: Camera '" + camID + "' cannot be found on the server!";
+                string szMsg = "MilestoneAxCtrl: Camera '" + camID + "' cannot be found on the server!";
                 Silog.LogError(szMsg);
                 SDKHelper.ShowStatusMsg(lblStatus, null, szMsg);
                 return null;
@@ -864,8 +856,8 @@ namespace MilestoneNetAx
             _imageViewer.EnableVisibleCameraName = true;
             // The timestamp shows only in playback, and digital zoom is on only in live view. Both
             // are read from the current mode.
-            _imageViewer.EnableVisibleTimeStamp = EnvironmentManager.Instance.Mode == Mode.ClientPlayback ? true : false;
-            _imageViewer.EnableDigitalZoom = EnvironmentManager.Instance.Mode == Mode.ClientLive ? true : false;
+            _imageViewer.EnableVisibleTimeStamp = EnvironmentManager.Instance.Mode == Mode.ClientPlayback;
+            _imageViewer.EnableDigitalZoom = EnvironmentManager.Instance.Mode == Mode.ClientLive;
         }
 
         public bool ViewLiveVideo(string camID, bool bPtz)
@@ -900,12 +892,12 @@ namespace MilestoneNetAx
                     if (!_bLogin)
                     {
                         Silog.LogError("MilestoneAxCtrl: ViewLiveVideo: you failed to login!");
-                        SDKHelper.ShowStatusMsg(lblStatus, null, $"You failed to login to server '" + this._hostAddr + "'");
+                        SDKHelper.ShowStatusMsg(lblStatus, null, "You failed to login to server '" + this._hostAddr + "'");
                     }
                     else
                     {
                         Silog.LogError("MilestoneAxCtrl: ViewLiveVideo: empty camera list");
-                        SDKHelper.ShowStatusMsg(lblStatus, null, $"Camera list is empty");
+                        SDKHelper.ShowStatusMsg(lblStatus, null, "Camera list is empty");
                     }
                     return false;
                 }
@@ -1288,7 +1280,7 @@ namespace MilestoneNetAx
 
             // Speed 0 and _stopped make the next PlayForward or PlayReverse send "Next" or
             // "Previous" at 1x.
-            _speed = 0.0f;
+            _speed = 0.0;
             this._direction = PlayDirection.Forward;
             this._stopped = true;
         }

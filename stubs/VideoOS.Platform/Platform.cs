@@ -38,7 +38,6 @@ namespace VideoOS.Platform
         public Guid Kind { get; set; }
         public Guid ObjectId { get; set; }
         public string ObjectIdString => ObjectId.ToString();
-        public Guid ParentId { get; set; }
         public FolderType FolderType { get; set; }
 
         public override string ToString() => (Item != null ? Item.Name + " " : "") + "{" + ObjectId + "}";
@@ -47,7 +46,6 @@ namespace VideoOS.Platform
     public class Item
     {
         internal readonly List<Item> Children = new List<Item>();
-        internal Item Parent;
 
         public string Name { get; set; }
         public FQID FQID { get; set; }
@@ -55,8 +53,6 @@ namespace VideoOS.Platform
         public HasChildren HasChildren => Children.Count > 0 ? HasChildren.Yes : HasChildren.No;
 
         public List<Item> GetChildren() => new List<Item>(Children);
-
-        public Item GetParent() => Parent;
     }
 
     public class Configuration

@@ -59,7 +59,7 @@ namespace VideoOS.Platform.SDK
             if (!accepted)
                 throw new InvalidCredentialsMIPException($"The site at {uri} does not accept these credentials");
 
-            Items = site.Elements("item").Select(e => ReadItem(e, null)).ToList();
+            Items = site.Elements("item").Select(e => ReadItem(e)).ToList();
         }
 
         public static void RemoveAllServers()
@@ -72,17 +72,16 @@ namespace VideoOS.Platform.SDK
         /// kind names a Kind; id, when given, is the object id; folder is a FolderType, SystemDefined
         /// by default for an item with children; every other attribute is a property.
         /// </summary>
-        private static Item ReadItem(XElement element, Item parent)
+        private static Item ReadItem(XElement element)
         {
-            var item = new Item { Name = (string)element.Attribute("name"), Parent = parent };
+            var item = new Item { Name = (string)element.Attribute("name") };
             item.FQID = new FQID
             {
                 Item = item,
                 Kind = Kind.DefaultTypeToNameTable.First(k => k.Value == (string)element.Attribute("kind")).Key,
                 ObjectId = element.Attribute("id") != null ? new Guid((string)element.Attribute("id")) : Guid.NewGuid(),
-                ParentId = parent?.FQID.ObjectId ?? Guid.Empty,
             };
-            item.Children.AddRange(element.Elements("item").Select(e => ReadItem(e, item)));
+            item.Children.AddRange(element.Elements("item").Select(e => ReadItem(e)));
             string folder = (string)element.Attribute("folder") ?? (item.Children.Count > 0 ? "SystemDefined" : "No");
             item.FQID.FolderType = (FolderType)Enum.Parse(typeof(FolderType), folder);
             foreach (var attribute in element.Attributes().Where(a => !new[] { "kind", "name", "id", "folder" }.Contains(a.Name.LocalName)))
